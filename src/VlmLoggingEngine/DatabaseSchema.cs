@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using TELRAVIK.VLM.DatabaseCommon;
 
 namespace TELRAVIK.VLM.LoggingEngine
 {
@@ -559,7 +560,7 @@ namespace TELRAVIK.VLM.LoggingEngine
 		[UpdateSql(DatabaseElement.Property, Locations.Main | Locations.Archive)]
 		private static string UpgradeDatabaseInfoVlmVersion(Version upgradeFrom)
 		{
-			return SqlCeUtils.FormatString("UPDATE DatabaseInfo SET VlmVersion = '{0}'", SqlCeUtils.CurrentVersion.ToString());
+			return SQLiteUtils.FormatString("UPDATE DatabaseInfo SET VlmVersion = '{0}'", SQLiteUtils.CurrentVersion.ToString());
 		}
 
 		#endregion

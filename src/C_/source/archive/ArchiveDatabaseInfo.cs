@@ -3,6 +3,7 @@ using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
+using TELRAVIK.VLM.DatabaseCommon;
 
 
 namespace TELRAVIK.VLM.LoggingEngine
@@ -29,7 +30,7 @@ namespace TELRAVIK.VLM.LoggingEngine
          Id = id;
          NewestEndDate = newestEndDate;
          FilePath = Path.Combine(Path.GetDirectoryName(primaryFilePath),
-                                 "nivlm" + '-' + Id.ToString("N", CultureInfo.InvariantCulture) + SqlCeUtils.DatabaseExtension);
+                                 "nivlm" + '-' + Id.ToString("N", CultureInfo.InvariantCulture) + SQLiteUtils.DatabaseExtension);
       }
 
       /// <summary>

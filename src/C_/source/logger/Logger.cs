@@ -217,6 +217,19 @@ namespace TELRAVIK.VLM.LoggingEngine
          }
       }
 
+      /// <summary>
+      /// The folder of the log and of the primary database: the CommonAppDataPath setting, read at each use.
+      /// </summary>
+      internal static string CommonAppDataPath
+      {
+         get
+         {
+            return GetStringValueFromVlmRegistry(VlmLogFileDirValueName)
+                                       ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                                          DefaultVlmLogFileCompanyDir, DefaultVlmLogFileProductDir);
+         }
+      }
+
       private static string GetStringValueFromVlmRegistry(string valueName)
       {
          string registryValue = null;
@@ -254,9 +267,7 @@ namespace TELRAVIK.VLM.LoggingEngine
 
          try
          {
-            var loggingDirectoryPath = GetStringValueFromVlmRegistry(VlmLogFileDirValueName)
-                                       ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                          DefaultVlmLogFileCompanyDir, DefaultVlmLogFileProductDir);
+            var loggingDirectoryPath = CommonAppDataPath;
 
             logFilePath = Path.Combine(loggingDirectoryPath, logFileNamePrefix);
          }

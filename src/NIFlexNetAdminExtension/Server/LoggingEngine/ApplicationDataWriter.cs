@@ -381,7 +381,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                     cmdInsertPermissionCurrent.Parameters["@ClientName"].Value = clientName;
                     cmdInsertPermissionCurrent.Parameters["@GrantTime"].Value = transactionStartTime.Ticks;
                     cmdInsertPermissionCurrent.Parameters["@GrantSource"].Value = source;
-                    var rowsChanged = cmdInsertPermissionCurrent.ExecuteNonQueryAndIgnoreExceptions(SQLiteUtils.SqliteNativeError.CONSTRAINT);
+                    var rowsChanged = cmdInsertPermissionCurrent.ExecuteNonQueryAndIgnoreExceptions(SQLiteUtils.SqliteNativeError.SQLITE_CONSTRAINT);
                     if (rowsChanged != 1)
                     {
                         errorLogger.Report("PermissionAdded", "A permission already exists for: PackageName={0}, PackageVersion={1}, ClientName={2}, IsUser={3}, Source={4}", packageName, packageVersion, clientName, isUser, source);
@@ -610,7 +610,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                     var rowsUpdated = cmdUpdateLicenseInfo.ExecuteNonQuery();
                     if (rowsUpdated != 1)
                     {
-                        var rowsInserted = cmdInsertLicenseInfo.ExecuteNonQueryAndIgnoreExceptions(SQLiteUtils.SqliteNativeError.CONSTRAINT);
+                        var rowsInserted = cmdInsertLicenseInfo.ExecuteNonQueryAndIgnoreExceptions(SQLiteUtils.SqliteNativeError.SQLITE_CONSTRAINT);
                         if (rowsInserted != 1)
                         {
                             errorLogger.Report(
@@ -748,7 +748,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                         cmdInsertDetachedPackageCurrent.Parameters["@StartTime"].Value = transactionStartTime.Ticks;
                         cmdInsertDetachedPackageCurrent.Parameters["@StartSource"].Value = source;
 
-                        var rowsChanged = cmdInsertDetachedPackageCurrent.ExecuteNonQueryAndIgnoreExceptions(SQLiteUtils.SqliteNativeError.CONSTRAINT);
+                        var rowsChanged = cmdInsertDetachedPackageCurrent.ExecuteNonQueryAndIgnoreExceptions(SQLiteUtils.SqliteNativeError.SQLITE_CONSTRAINT);
                         if (rowsChanged == 1 && !isHomeLicense)
                         {
                             cmdInsertCheckoutCurrentViaDisconnection.Parameters["@Checkout_GUID"].Value = Guid.NewGuid().ToString();
