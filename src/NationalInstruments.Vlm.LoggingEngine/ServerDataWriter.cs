@@ -626,11 +626,12 @@ namespace TELRAVIK.VLM.LoggingEngine
                                 item.GetString(0), item.GetBoolean(1), new DateTime(Convert.ToInt64(item[2])), item.GetValue(3)));
                     foreach (var detachedPackage in detachedPackages)
                     {
+                        cmdInsertCheckoutCurrentViaDisconnection.Parameters["@Checkout_GUID"].Value = Guid.NewGuid().ToString();
                         cmdInsertCheckoutCurrentViaDisconnection.Parameters["@PackageName"].Value = packageName;
                         cmdInsertCheckoutCurrentViaDisconnection.Parameters["@PackageVersion"].Value = detachedPackage.Item1;
                         cmdInsertCheckoutCurrentViaDisconnection.Parameters["@IsUser"].Value = detachedPackage.Item2;
                         cmdInsertCheckoutCurrentViaDisconnection.Parameters["@ClientName"].Value = detachedPackage.Item2 ? username : checkout.Item3;
-                        cmdInsertCheckoutCurrentViaDisconnection.Parameters["@CheckoutTime"].Value = time;
+                        cmdInsertCheckoutCurrentViaDisconnection.Parameters["@CheckoutTime"].Value = time.Ticks;
                         cmdInsertCheckoutCurrentViaDisconnection.Parameters["@InitialDisconnectionTime"].Value = detachedPackage.Item3.Ticks;
                         cmdInsertCheckoutCurrentViaDisconnection.Parameters["@ExpirationDate"].Value = detachedPackage.Item4;
                         cmdInsertCheckoutCurrentViaDisconnection.ExecuteNonQuery();
