@@ -11,6 +11,13 @@ using System.Data.SQLite;namespace TELRAVIK.VLM.LoggingEngine
             this.filePath = filePath;
         }
 
+        // Reports through the writer's own connection while it is open: SQLite lets no other connection write while that one holds a transaction.
+        public ErrorLogger(string className, SQLiteConnection connection)
+            : this(className, connection.FileName)
+        {
+            this.connection = connection;
+        }
+
         public void Report(string functionName, string formatMessage, params object[] args)
         {
             string errorMessage = className + "::" + functionName + Environment.NewLine + SQLiteUtils.FormatString(formatMessage, args);
@@ -18,9 +25,9 @@ using System.Data.SQLite;namespace TELRAVIK.VLM.LoggingEngine
 
             try
             {
-                using (SQLiteConnection connection = SQLiteUtils.GetNewConnection(filePath))
+                using (SQLiteConnection connection = this.connection?.State == ConnectionState.Open ? null : SQLiteUtils.GetNewConnection(filePath))
                 {
-                    using (SQLiteCommand command = connection.CreateCommand())
+                    using (SQLiteCommand command = (connection ?? this.connection).CreateCommand())
                     {
                         command.CommandText = @"INSERT INTO ErrorEvent (ErrorEvent_GUID, EventTime, ErrorDump, OriginHash)
                                         SELECT @ErrorEvent_GUID, @EventTime, @ErrorDump, @OriginHash
@@ -45,5 +52,6 @@ using System.Data.SQLite;namespace TELRAVIK.VLM.LoggingEngine
 
         private readonly string className;
         private readonly string filePath;
+        private readonly SQLiteConnection connection;
     }
 }

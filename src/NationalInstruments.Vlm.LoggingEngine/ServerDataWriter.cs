@@ -321,7 +321,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                 using (cmdUpdateEvent = connection.CreateCommand())
                 using (cmdInsertEvent = connection.CreateCommand())
                 {
-                    errorLogger = new ErrorLogger("ServerDataWriter", connection.FileName);
+                    errorLogger = new ErrorLogger("ServerDataWriter", connection);
                     SqliteCommonCommands.ReadFileDatastore(cmdReadFileDatastore);
 
                     #region Stale Checkouts Command Setup

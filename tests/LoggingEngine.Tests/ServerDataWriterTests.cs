@@ -38,6 +38,7 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             }
 
             Assert.Equal(1, Vlm.Count(database, "CheckoutDuration WHERE CheckoutResult < 0"));
+            Assert.Equal(2, Vlm.Count(database, "ErrorEvent WHERE ErrorDump LIKE '%should not receive flex error%'"));
             Assert.Equal(0, Vlm.Count(database, "CheckoutCurrent"));
             var denied = LoggingFactory.CreateUsageDataReader().GetDeniedCheckoutEvents("PKG", true, DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1), Vlm.None, TimeZoneInfo.Utc);
             Assert.Equal("alice", denied.Single().ClientName);

@@ -59,7 +59,7 @@ namespace TELRAVIK.VLM.LoggingEngine
             }
 
             connection = SQLiteUtils.GetNewConnection(filePath);
-            errorLogger = new ErrorLogger(GetType().Name, connection.FileName);
+            errorLogger = new ErrorLogger(GetType().Name, connection);
 
             cmdReadDatabaseInfo = connection.CreateCommand();
             cmdReadDatabaseInfo.CommandText = @"SELECT DatabaseInfo_GUID FROM DatabaseInfo";
