@@ -52,7 +52,13 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
 
         public static void Execute(string databasePath, string sql)
         {
-            Scalar(databasePath, sql);
+            using (var connection = new SQLiteConnection("Data Source=" + databasePath))
+            using (var command = connection.CreateCommand())
+            {
+                connection.Open();
+                command.CommandText = sql;
+                command.ExecuteNonQuery();
+            }
         }
 
         public static void CheckoutAndCheckin(IServerDataWriter serverData, string packageName, ClientInfo client)

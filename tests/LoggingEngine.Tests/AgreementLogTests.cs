@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using TELRAVIK.VLM.LoggingEngine;
+using Xunit;
+
+namespace TELRAVIK.VLM.LoggingEngine.Tests
+{
+    public class AgreementLogTests
+    {
+        static readonly DateTime Start = DateTime.UtcNow.AddDays(-1);
+        static readonly DateTime End = DateTime.UtcNow.AddDays(1);
+
+        [Fact]
+        public void AgreementLogsAreWrittenAndTheFullOneReadsBackAsAnAgreementDatabase()
+        {
+            var folder = Path.GetDirectoryName(Vlm.UseNewDataFolder());
+            using (var applicationData = LoggingFactory.CreateApplicationDataWriter())
+            {
+                applicationData.NewLicenseFileInstalled("LICENSE FILE", "CONTRACT-7", null);
+                applicationData.LicenseAdded("PKG", "Package", "SN-1", true, false, 3);
+                applicationData.UpdateLicenseAssignmentCounts("PKG", "1.0", 2);
+                applicationData.PermissionAdded("PKG", "1.0", "alice", true, PermissionChangeSource.UI);
+                applicationData.ClientDetached("alice", true, true, null, new[] { new Package("PKG", "1.0") }, "HOST", ClientDetachSource.UserInitiated);
+            }
+            using (var serverData = LoggingFactory.CreateServerDataWriter())
+            {
+                Vlm.CheckoutAndCheckin(serverData, "PKG", Vlm.Alice);
+            }
+
+            var generator = LoggingFactory.CreateAgreementLogGenerator();
+            var adminInfo = new AdminInfo("Ada", "ada@example.com", "555-0100", "http://example.com");
+            var customFields = new[] { new CustomFieldInfo(1, "Department", SpecialCustomField.Department) };
+            var clients = new[] { new Client("alice", true, null, new[] { new CustomFieldValue(1, "Research") }) };
+            var fullLog = Path.Combine(folder, "full.xml");
+            var partialLog = Path.Combine(folder, "partial.xml");
+            var agreementDatabase = Path.Combine(folder, "agreement.db");
+            Assert.Equal(GenerateAgreementLogResult.Success, generator.GenerateFullAgreementLog(fullLog, Start, End, adminInfo, customFields, clients, Vlm.None));
+            Assert.Equal(GenerateAgreementLogResult.Success, generator.GeneratePartialAgreementLog(partialLog, adminInfo, customFields, clients, Vlm.None));
+            var partialTables = XDocument.Load(partialLog).Root.Elements("table").Select(table => (string)table.Attribute("name")).ToList();
+            Assert.Contains("PermissionCurrent", partialTables);
+            Assert.DoesNotContain("CheckoutDuration", partialTables);
+            Assert.Equal("CONTRACT-7", (string)XDocument.Load(fullLog).Root.Attribute("serviceId"));
+            Assert.Equal(GenerateAgreementLogResult.Success, generator.ConvertXmlLogToDatabase(fullLog, agreementDatabase, Vlm.None));
+
+            var agreementData = LoggingFactory.CreateAgreementDataReader(agreementDatabase);
+            Assert.Equal("ada@example.com", agreementData.AdminInfo.Email);
+            var customField = agreementData.GetCustomFieldInfo().Single();
+            Assert.Equal(new object[] { 1, "Department", SpecialCustomField.Department }, new object[] { customField.Id, customField.Name, customField.SpecialCustomField });
+            var client = agreementData.GetClients().Single();
+            Assert.Equal(new object[] { "alice", true, "Research" }, new object[] { client.Name, client.IsUser, client.CustomFieldValues.Single().Value });
+            Assert.Equal(LicenseModel.UserBased, agreementData.GetLicenses().Single(license => license.PackageName == "PKG").LicenseModel);
+            Assert.Equal("PKG", agreementData.GetCurrentPermissions().Single(permission => permission.ClientName == "alice").PackageName);
+            var detached = agreementData.GetAllDetachedPackages().Single();
+            Assert.Equal(new object[] { "PKG", "alice", true, "HOST" }, new object[] { detached.PackageName, detached.ClientName, detached.IsHomeLicense, detached.HostIdLockedTo });
+            Assert.Equal(5, agreementData.GetMaxTotalSeats("PKG", Start, End, TimeZoneInfo.Utc));
+            Assert.Equal("Component", agreementData.GetComponentActivity(Start, End, TimeZoneInfo.Utc).Single(activity => activity.ClientName == "alice").PackageName);
+            Assert.Contains(agreementData.GetLicenseActivity("PKG", true, Start, End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc), activity => activity.ClientName == "alice" && activity.HoursUsed > 0);
+        }
+
+        [Fact]
+        public void ReaderRefusesAnArchiveDatabaseAndGeneratorRefusesWithoutAPrimaryOne()
+        {
+            var database = Vlm.UseNewDataFolder();
+            Assert.Throws<FileNotFoundException>(() => LoggingFactory.CreateAgreementLogGenerator());
+            using (LoggingFactory.CreateApplicationDataWriter())
+            {
+            }
+            // An archive database: both end dates set, Type 1.
+            Vlm.Execute(database, "UPDATE DatabaseInfo SET Type = 1, NewestEndDateInDatabase = OldestEndDateInDatabase");
+            Assert.Throws<InvalidOperationException>(() => LoggingFactory.CreateAgreementDataReader(database));
+        }
+
+        [Fact]
+        public void LogErrorWritesItsLineToTheProcessLogInTheDataFolder()
+        {
+            Vlm.UseNewDataFolder();
+            var message = "Logged by a test " + Guid.NewGuid();
+            Logger.LogError("{0}", message);
+
+            var logFiles = Directory.GetFiles(Vlm.Root, "*.log", SearchOption.AllDirectories);
+            Assert.Contains(logFiles, logFile => File.ReadAllText(logFile).Contains("[Error] " + message));
+        }
+    }
+}
