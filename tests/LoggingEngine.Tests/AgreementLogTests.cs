@@ -9,9 +9,6 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
 {
     public class AgreementLogTests
     {
-        static readonly DateTime Start = DateTime.UtcNow.AddDays(-1);
-        static readonly DateTime End = DateTime.UtcNow.AddDays(1);
-
         [Fact]
         public void AgreementLogsAreWrittenAndTheFullOneReadsBackAsAnAgreementDatabase()
         {
@@ -36,7 +33,7 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             var fullLog = Path.Combine(folder, "full.xml");
             var partialLog = Path.Combine(folder, "partial.xml");
             var agreementDatabase = Path.Combine(folder, "agreement.db");
-            Assert.Equal(GenerateAgreementLogResult.Success, generator.GenerateFullAgreementLog(fullLog, Start, End, adminInfo, customFields, clients, Vlm.None));
+            Assert.Equal(GenerateAgreementLogResult.Success, generator.GenerateFullAgreementLog(fullLog, Vlm.Start, Vlm.End, adminInfo, customFields, clients, Vlm.None));
             Assert.Equal(GenerateAgreementLogResult.Success, generator.GeneratePartialAgreementLog(partialLog, adminInfo, customFields, clients, Vlm.None));
             var partialTables = XDocument.Load(partialLog).Root.Elements("table").Select(table => (string)table.Attribute("name")).ToList();
             Assert.Contains("PermissionCurrent", partialTables);
@@ -54,9 +51,9 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             Assert.Equal("PKG", agreementData.GetCurrentPermissions().Single(permission => permission.ClientName == "alice").PackageName);
             var detached = agreementData.GetAllDetachedPackages().Single();
             Assert.Equal(new object[] { "PKG", "alice", true, "HOST" }, new object[] { detached.PackageName, detached.ClientName, detached.IsHomeLicense, detached.HostIdLockedTo });
-            Assert.Equal(5, agreementData.GetMaxTotalSeats("PKG", Start, End, TimeZoneInfo.Utc));
-            Assert.Equal("Component", agreementData.GetComponentActivity(Start, End, TimeZoneInfo.Utc).Single(activity => activity.ClientName == "alice").PackageName);
-            Assert.Contains(agreementData.GetLicenseActivity("PKG", true, Start, End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc), activity => activity.ClientName == "alice" && activity.HoursUsed > 0);
+            Assert.Equal(5, agreementData.GetMaxTotalSeats("PKG", Vlm.Start, Vlm.End, TimeZoneInfo.Utc));
+            Assert.Equal("Component", agreementData.GetComponentActivity(Vlm.Start, Vlm.End, TimeZoneInfo.Utc).Single(activity => activity.ClientName == "alice").PackageName);
+            Assert.Contains(agreementData.GetLicenseActivity("PKG", true, Vlm.Start, Vlm.End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc), activity => activity.ClientName == "alice" && activity.HoursUsed > 0);
         }
 
         [Fact]

@@ -8,9 +8,6 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
 {
     public class ApplicationDataWriterTests
     {
-        static readonly DateTime Start = DateTime.UtcNow.AddDays(-1);
-        static readonly DateTime End = DateTime.UtcNow.AddDays(1);
-
         [Fact]
         public void ConfigDatabaseIdentityAndATransactionsCallsLandOnCommit()
         {
@@ -54,7 +51,7 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             Assert.Equal(new object[] { "Package Renamed", LicenseModel.UserBased, "SN-2" }, new object[] { license.DisplayName, license.LicenseModel, license.SerialNumber });
             Assert.Equal(LicenseModel.ComputerBasedConcurrent, usageData.GetLicenseInfo("GONE").LicenseModel);
             Assert.Equal(LicenseModel.UnmanagedConcurrent, usageData.GetLicenseInfo("UNKNOWN").LicenseModel);
-            Assert.Equal(5, usageData.GetMaxAgreementSeats("PKG", Start, End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc).Max(count => count.Count));
+            Assert.Equal(5, usageData.GetMaxAgreementSeats("PKG", Vlm.Start, Vlm.End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc).Max(count => count.Count));
 
             var contract = LoggingFactory.CreateAgreementLogGenerator().GetCurrentContractInfo();
             Assert.Equal("CONTRACT-7", contract.ServiceId);
@@ -74,8 +71,8 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             }
 
             var usageData = LoggingFactory.CreateUsageDataReader();
-            Assert.Equal(2, usageData.GetMaxSeatAssignments("PKG", Start, End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc).Max(count => count.Count));
-            var clients = usageData.GetLicenseActivity("PKG", true, Start, End, TimeInterval.Daily, Vlm.None, TimeZoneInfo.Utc).Select(activity => activity.ClientName);
+            Assert.Equal(2, usageData.GetMaxSeatAssignments("PKG", Vlm.Start, Vlm.End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc).Max(count => count.Count));
+            var clients = usageData.GetLicenseActivity("PKG", true, Vlm.Start, Vlm.End, TimeInterval.Daily, Vlm.None, TimeZoneInfo.Utc).Select(activity => activity.ClientName);
             Assert.Equal(new[] { "alice", "bob" }, clients.Distinct().OrderBy(name => name));
         }
 
@@ -107,7 +104,7 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
                 applicationData.UpdateLicenseAssignmentCounts("PKG", "1.0", 1);
             }
 
-            var overdraft = LoggingFactory.CreateUsageDataReader().GetOverdraftEvents("PKG", Start, End, Vlm.None, TimeZoneInfo.Utc);
+            var overdraft = LoggingFactory.CreateUsageDataReader().GetOverdraftEvents("PKG", Vlm.Start, Vlm.End, Vlm.None, TimeZoneInfo.Utc);
             Assert.Equal("bob", overdraft.Single().ClientName);
         }
 

@@ -8,9 +8,6 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
 {
     public class UsageDataReaderTests
     {
-        static readonly DateTime Start = DateTime.UtcNow.AddDays(-1);
-        static readonly DateTime End = DateTime.UtcNow.AddDays(1);
-
         [Fact]
         public void ReportsOfClientsLicensesCheckoutsAndComponents()
         {
@@ -35,13 +32,13 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             }
 
             var usageData = LoggingFactory.CreateUsageDataReader();
-            Assert.Equal(new[] { "FLOAT", "PKG" }, usageData.GetClientActivity("alice", true, Start, End, TimeInterval.Daily, Vlm.None, TimeZoneInfo.Utc)
+            Assert.Equal(new[] { "FLOAT", "PKG" }, usageData.GetClientActivity("alice", true, Vlm.Start, Vlm.End, TimeInterval.Daily, Vlm.None, TimeZoneInfo.Utc)
                 .Where(activity => activity.HoursUsed > 0).Select(activity => activity.PackageName).Distinct().OrderBy(name => name));
-            Assert.Equal(2, usageData.GetMaxCheckoutCounts("PKG", Start, End, TimeInterval.Daily, Vlm.None, TimeZoneInfo.Utc).Max(count => count.Count));
-            Assert.Contains(usageData.GetNonConcurrentLicenseActivity(Start, End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc), activity => activity.PackageName == "PKG" && activity.ClientName == "alice");
-            Assert.Equal("alice", usageData.GetManagedConcurrentLicenseActivity(Start, End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc)
+            Assert.Equal(2, usageData.GetMaxCheckoutCounts("PKG", Vlm.Start, Vlm.End, TimeInterval.Daily, Vlm.None, TimeZoneInfo.Utc).Max(count => count.Count));
+            Assert.Contains(usageData.GetNonConcurrentLicenseActivity(Vlm.Start, Vlm.End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc), activity => activity.PackageName == "PKG" && activity.ClientName == "alice");
+            Assert.Equal("alice", usageData.GetManagedConcurrentLicenseActivity(Vlm.Start, Vlm.End, TimeInterval.Monthly, Vlm.None, TimeZoneInfo.Utc)
                 .Where(activity => activity.HoursUsed > 0).Select(activity => activity.PackageName + "/" + activity.ClientName).Single().Replace("FLOAT/", ""));
-            Assert.Equal(new[] { "alice-pc", "bob-pc" }, usageData.GetManagedUserAssociationsViaCheckouts(Start, End, Vlm.None, TimeZoneInfo.Utc)
+            Assert.Equal(new[] { "alice-pc", "bob-pc" }, usageData.GetManagedUserAssociationsViaCheckouts(Vlm.Start, Vlm.End, Vlm.None, TimeZoneInfo.Utc)
                 .Where(association => association.PackageName == "PKG").Select(association => association.ComputerName).OrderBy(name => name));
             var componentEvents = usageData.GetComponentCheckInAndOutEvents(null, null, Vlm.None, TimeZoneInfo.Utc).ToList();
             Assert.Equal(new[] { "FLOAT", "FLOAT", "PKG", "PKG" }, componentEvents.Select(item => item.PackageName).OrderBy(name => name));

@@ -18,6 +18,8 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "vlm-tests");
         public static readonly ClientInfo Alice = new ClientInfo("alice", "ALICE-PC", "alice-pc");
         public static readonly CancellationToken None = CancellationToken.None;
+        public static readonly DateTime Start = DateTime.UtcNow.AddDays(-1);
+        public static readonly DateTime End = DateTime.UtcNow.AddDays(1);
 
         /// <summary>Points the CommonAppDataPath setting at a new, empty folder and returns the primary database's path in it.</summary>
         public static string UseNewDataFolder()
