@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Xml.Linq;
 using TELRAVIK.VLM.LoggingEngine;
 using Xunit;
@@ -64,6 +66,18 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             using (LoggingFactory.CreateApplicationDataWriter())
             {
             }
+            // A caller from an assembly without the library's key, saved beside the database and loaded from there.
+            var folder = Path.GetDirectoryName(database);
+            var unsigned = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Unsigned"), AssemblyBuilderAccess.Save, folder);
+            var caller = unsigned.DefineDynamicModule("Unsigned", "Unsigned.dll").DefineType("Caller", TypeAttributes.Public);
+            var il = caller.DefineMethod("Create", MethodAttributes.Public | MethodAttributes.Static, typeof(object), Type.EmptyTypes).GetILGenerator();
+            il.Emit(OpCodes.Call, typeof(LoggingFactory).GetMethod("CreateAgreementLogGenerator"));
+            il.Emit(OpCodes.Ret);
+            caller.CreateType();
+            unsigned.Save("Unsigned.dll");
+            var create = Assembly.LoadFrom(Path.Combine(folder, "Unsigned.dll")).GetType("Caller").GetMethod("Create");
+            var refused = Assert.Throws<TargetInvocationException>(() => create.Invoke(null, null));
+            Assert.IsType<UnauthorizedAccessException>(refused.InnerException);
             // An archive database: both end dates set, Type 1.
             Vlm.Execute(database, "UPDATE DatabaseInfo SET Type = 1, NewestEndDateInDatabase = OldestEndDateInDatabase");
             Assert.Throws<InvalidOperationException>(() => LoggingFactory.CreateAgreementDataReader(database));

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.Security.Policy;
 
@@ -21,7 +22,7 @@ namespace TELRAVIK.VLM.LoggingEngine
       {
          try
          {
-            var callingAssembly = Assembly.GetCallingAssembly();
+            var callingAssembly = new StackTrace().GetFrames().Select(frame => frame.GetMethod().Module.Assembly).First(assembly => assembly != Assembly.GetExecutingAssembly());
             if (IsAssemblyLicenseAssembly(callingAssembly))
             {
                return;
@@ -61,8 +62,8 @@ namespace TELRAVIK.VLM.LoggingEngine
 
       private static bool IsAssemblyLicenseAssembly(Assembly assembly)
       {
-         var universalPublicKey = assembly.Evidence.GetHostEvidence<StrongName>();
-         return Assembly.GetExecutingAssembly().Evidence.GetHostEvidence<StrongName>().Equals(universalPublicKey);
+         var universalPublicKey = assembly.Evidence.GetHostEvidence<StrongName>().PublicKey;
+         return Assembly.GetExecutingAssembly().Evidence.GetHostEvidence<StrongName>().PublicKey.Equals(universalPublicKey);
       }
    }
 }
