@@ -178,6 +178,7 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
 
                 var databaseId = applicationData.DatabaseId;
                 applicationData.DeleteAllData();
+                Assert.Empty(applicationData.GetCurrentlyInUse("PKG"));
                 Assert.Equal(0, Vlm.Count(database, "PermissionDuration"));
                 Assert.NotEqual(databaseId, applicationData.DatabaseId);
                 Assert.Empty(applicationData.GetAllLinkedDatabasesFilePaths());

@@ -792,10 +792,13 @@ namespace TELRAVIK.VLM.LoggingEngine
 
         public IEnumerable<LicenseInUse> GetCurrentlyInUse(string packageName)
         {
-            cmdReadCurrentlyInUseLicenses.Parameters["@PackageName"].Value = packageName;
+            return SerializeAction(() =>
+            {
+                cmdReadCurrentlyInUseLicenses.Parameters["@PackageName"].Value = packageName;
 
-            return cmdReadCurrentlyInUseLicenses.ExecuteReaderAsEnumerator(row =>
-                new LicenseInUse(new DateTime(Convert.ToInt64(row[0])), row.GetString(1), row.GetString(2), row.GetBoolean(3))).ToList();
+                return cmdReadCurrentlyInUseLicenses.ExecuteReaderAsEnumerator(row =>
+                    new LicenseInUse(new DateTime(Convert.ToInt64(row[0])), row.GetString(1), row.GetString(2), row.GetBoolean(3))).ToList();
+            }, Enumerable.Empty<LicenseInUse>());
         }
 
         public bool ImportAllData(string primaryFilePath)
