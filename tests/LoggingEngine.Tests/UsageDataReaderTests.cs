@@ -43,6 +43,9 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             var componentEvents = usageData.GetComponentCheckInAndOutEvents(null, null, Vlm.None, TimeZoneInfo.Utc).ToList();
             Assert.Equal(new[] { "FLOAT", "FLOAT", "PKG", "PKG" }, componentEvents.Select(item => item.PackageName).OrderBy(name => name));
             Assert.Equal(2, componentEvents.Count(item => item.IsCheckout && item.ComponentName == "Component" && item.Username == "alice"));
+            var bobsCheckoutUtc = usageData.GetCurrentlyInUse("PKG", TimeZoneInfo.Utc).Single().Time;
+            var utcPlusNine = TimeZoneInfo.CreateCustomTimeZone("UTC+9", TimeSpan.FromHours(9), "UTC+9", "UTC+9");
+            Assert.Equal(bobsCheckoutUtc.AddHours(9), usageData.GetCurrentlyInUse("PKG", utcPlusNine).Single().Time);
         }
 
         [Fact]

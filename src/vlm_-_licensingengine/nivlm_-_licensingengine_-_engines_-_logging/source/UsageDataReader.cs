@@ -393,7 +393,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                 }
             }
 
-            return overdraftSeats.Select((row) => new ClientEvent(TimeZoneInfo.ConvertTime(new DateTime(Convert.ToInt64(row[1])), timeZone), row.GetString(2)));
+            return overdraftSeats.Select((row) => new ClientEvent(TimeZoneInfo.ConvertTimeFromUtc(new DateTime(Convert.ToInt64(row[1])), timeZone), row.GetString(2)));
         }
 
         public IEnumerable<SeatCount> GetMaxCheckoutCounts(string packageName, DateTime startTime, DateTime endTime, TimeInterval intervalMode, CancellationToken cancelToken, TimeZoneInfo timeZone)
@@ -498,7 +498,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                 }
             }
 
-            return deniedCheckouts.Select((row) => new ClientEvent(TimeZoneInfo.ConvertTime(new DateTime(Convert.ToInt64(row[1])), timeZone), row.GetString(2)));
+            return deniedCheckouts.Select((row) => new ClientEvent(TimeZoneInfo.ConvertTimeFromUtc(new DateTime(Convert.ToInt64(row[1])), timeZone), row.GetString(2)));
         }
 
         public IEnumerable<Activity> GetNonConcurrentLicenseActivity(DateTime startTime, DateTime endTime, TimeInterval intervalMode, CancellationToken cancelToken, TimeZoneInfo timeZone)
@@ -732,7 +732,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                 SqliteCommonCommands.ReadCurrentlyInUseLicenses(command);
                 command.Parameters["@PackageName"].Value = packageName;
 
-                return command.ExecuteReaderAsEnumerator((row) => new LicenseInUse(new DateTime(Convert.ToInt64(row[0])), row.GetString(1), row.GetString(2), row.GetBoolean(3))).ToList();
+                return command.ExecuteReaderAsEnumerator((row) => new LicenseInUse(TimeZoneInfo.ConvertTimeFromUtc(new DateTime(Convert.ToInt64(row[0])), timeZone), row.GetString(1), row.GetString(2), row.GetBoolean(3))).ToList();
             }
         }
 
@@ -942,7 +942,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                                         row.GetString(4),
                                         row.GetString(5),
                                         row.GetString(6),
-                                        TimeZoneInfo.ConvertTime(new DateTime(Convert.ToInt64(row[7])), timeZone),
+                                        TimeZoneInfo.ConvertTimeFromUtc(new DateTime(Convert.ToInt64(row[7])), timeZone),
                                         true
                                         );
 
@@ -953,7 +953,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                                         row.GetString(4),
                                         row.GetString(5),
                                         row.GetString(6),
-                                        TimeZoneInfo.ConvertTime(new DateTime(Convert.ToInt64(row[8])), timeZone),
+                                        TimeZoneInfo.ConvertTimeFromUtc(new DateTime(Convert.ToInt64(row[8])), timeZone),
                                         false
                                         );
         }
