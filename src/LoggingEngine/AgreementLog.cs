@@ -442,7 +442,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                 }
 
                 // Create rows.
-                foreach (XElement recordElement in tableElement.Descendants("r"))
+                foreach (XElement recordElement in tableElement.Descendants(RecordElementTag))
                 {
                     var dataRow = table.NewRow();
                     foreach (XElement recordFieldElement in recordElement.Elements())

@@ -1,7 +1,9 @@
 using System;
 using System.Data;
 using TELRAVIK.VLM.DatabaseCommon;
-using System.Data.SQLite;namespace TELRAVIK.VLM.LoggingEngine
+using System.Data.SQLite;
+
+namespace TELRAVIK.VLM.LoggingEngine
 {
     class ErrorLogger
     {
