@@ -531,32 +531,32 @@ namespace TELRAVIK.VLM.LoggingEngine
             string childTable, string keyColumnName, DateTime startTime, DateTime endTime, SQLiteTransaction transaction)
         {
             using (var cmdParent = connection.CreateCommand())
-            using (var cmdChild = connection.CreateCommand())
-            using (var cmdChildKeyList = connection.CreateCommand())
+            using (var cmdDeleteParents = connection.CreateCommand())
+            using (var cmdDeleteChildren = connection.CreateCommand())
             {
                 cmdParent.Transaction = transaction;
-                cmdChild.Transaction = transaction;
-                cmdChildKeyList.Transaction = transaction;
+                cmdDeleteParents.Transaction = transaction;
+                cmdDeleteChildren.Transaction = transaction;
 
                 cmdParent.CommandText = SQLiteUtils.FormatString("SELECT {0} FROM {1} WHERE {2} < @EndTime AND {2} >= @StartTime", keyColumnName, parentTableName, timeColumnName);
                 cmdParent.Parameters.Add("@StartTime", DbType.Int64).Value = startTime.Ticks;
                 cmdParent.Parameters.Add("@EndTime", DbType.Int64).Value = endTime.Ticks;
 
-                cmdChild.CommandText = SQLiteUtils.FormatString("DELETE FROM {0} WHERE {1} < @EndTime AND {1} >= @StartTime", parentTableName, timeColumnName);
-                cmdChild.Parameters.Add("@StartTime", DbType.Int64).Value = startTime.Ticks;
-                cmdChild.Parameters.Add("@EndTime", DbType.Int64).Value = endTime.Ticks;
+                cmdDeleteParents.CommandText = SQLiteUtils.FormatString("DELETE FROM {0} WHERE {1} < @EndTime AND {1} >= @StartTime", parentTableName, timeColumnName);
+                cmdDeleteParents.Parameters.Add("@StartTime", DbType.Int64).Value = startTime.Ticks;
+                cmdDeleteParents.Parameters.Add("@EndTime", DbType.Int64).Value = endTime.Ticks;
 
-                cmdChildKeyList.CommandText = SQLiteUtils.FormatString("DELETE FROM {0} WHERE {1} = @ParentKey", childTable, keyColumnName);
-                cmdChildKeyList.Parameters.Add("@ParentKey", DbType.String);
-                cmdChildKeyList.Prepare();
+                cmdDeleteChildren.CommandText = SQLiteUtils.FormatString("DELETE FROM {0} WHERE {1} = @ParentKey", childTable, keyColumnName);
+                cmdDeleteChildren.Parameters.Add("@ParentKey", DbType.String);
+                cmdDeleteChildren.Prepare();
 
                 foreach (var parent in cmdParent.ExecuteReaderAsEnumerator())
                 {
-                    cmdChildKeyList.Parameters["@ParentKey"].Value = parent[0];
-                    cmdChildKeyList.ExecuteNonQuery();
+                    cmdDeleteChildren.Parameters["@ParentKey"].Value = parent[0];
+                    cmdDeleteChildren.ExecuteNonQuery();
                 }
 
-                cmdChild.ExecuteNonQuery();
+                cmdDeleteParents.ExecuteNonQuery();
             }
         }
 

@@ -37,13 +37,13 @@ namespace TELRAVIK.VLM.LoggingEngine
             List<UniqueRow> checkouts;
             List<string> checkoutsOrPermissions;
             Func<IDataRecord, string> convertRecordToString = (row) => row.GetString(0);
-            using (SQLiteCommand command = new SQLiteCommand(), archiveCommand = new SQLiteCommand())
+            using (SQLiteCommand command = new SQLiteCommand(), permissionCommand = new SQLiteCommand())
             {
                 IEnumerable<string> linkedArchiveDatabasesToQuery;
                 using (SQLiteConnection dbConnection = SQLiteUtils.GetNewConnection(this.filePath))
                 {
                     command.Connection = dbConnection;
-                    archiveCommand.Connection = dbConnection;
+                    permissionCommand.Connection = dbConnection;
 
                     // Running checkouts always add something to the istribution, even if in progress / abandoned (more likely) before overlapping with start time
                     // query that matches our packageName and meets certain date criteria catches two cases:
@@ -74,21 +74,21 @@ namespace TELRAVIK.VLM.LoggingEngine
                     checkouts = command.ExecuteReaderAsEnumerator(UniqueRow.ConvertFromRow).Union(checkouts).ToList();
 
                     // running / in progress / abandoned grant that will run indefinitely
-                    archiveCommand.CommandText = @"SELECT ClientName
+                    permissionCommand.CommandText = @"SELECT ClientName
                                                   FROM PermissionCurrent
                                                   WHERE GrantTime < @EndTime AND PackageName = @PackageName AND IsUser = @IsUser";
-                    archiveCommand.Parameters.Add("@EndTime", DbType.Int64).Value = endTime.Ticks;
-                    archiveCommand.Parameters.Add("@PackageName", DbType.String, 64).Value = packageName;
-                    archiveCommand.Parameters.Add("@IsUser", DbType.Int64).Value = isUser;
+                    permissionCommand.Parameters.Add("@EndTime", DbType.Int64).Value = endTime.Ticks;
+                    permissionCommand.Parameters.Add("@PackageName", DbType.String, 64).Value = packageName;
+                    permissionCommand.Parameters.Add("@IsUser", DbType.Int64).Value = isUser;
                     cancelToken.ThrowIfCancellationRequested();
-                    checkoutsOrPermissions = archiveCommand.ExecuteReaderAsEnumerator(convertRecordToString).ToList();
+                    checkoutsOrPermissions = permissionCommand.ExecuteReaderAsEnumerator(convertRecordToString).ToList();
 
-                    archiveCommand.CommandText = @"SELECT DISTINCT ClientName
+                    permissionCommand.CommandText = @"SELECT DISTINCT ClientName
                                                   FROM PermissionDuration
                                                   WHERE GrantTime < @EndTime AND RemovalTime > @StartTime AND PackageName = @PackageName AND IsUser = @IsUser";
-                    archiveCommand.Parameters.Add("@StartTime", DbType.Int64).Value = startTime.Ticks;
+                    permissionCommand.Parameters.Add("@StartTime", DbType.Int64).Value = startTime.Ticks;
                     cancelToken.ThrowIfCancellationRequested();
-                    checkoutsOrPermissions = archiveCommand.ExecuteReaderAsEnumerator(convertRecordToString).Union(checkoutsOrPermissions).ToList();
+                    checkoutsOrPermissions = permissionCommand.ExecuteReaderAsEnumerator(convertRecordToString).Union(checkoutsOrPermissions).ToList();
 
                     linkedArchiveDatabasesToQuery = SQLiteUtils.GetLinkedArchiveDatabases(dbConnection)
                                                                         .Where((archiveDatabase) => archiveDatabase.NewestEndDate >= startTime)
@@ -99,13 +99,13 @@ namespace TELRAVIK.VLM.LoggingEngine
                     using (SQLiteConnection innerDbConnection = SQLiteUtils.GetNewConnection(archiveDatabaseFilePath))
                     {
                         command.Connection = innerDbConnection;
-                        archiveCommand.Connection = innerDbConnection;
+                        permissionCommand.Connection = innerDbConnection;
 
                         cancelToken.ThrowIfCancellationRequested();
                         checkouts = command.ExecuteReaderAsEnumerator(UniqueRow.ConvertFromRow).Union(checkouts).ToList();
 
                         cancelToken.ThrowIfCancellationRequested();
-                        checkoutsOrPermissions = archiveCommand.ExecuteReaderAsEnumerator(convertRecordToString).Union(checkoutsOrPermissions).ToList();
+                        checkoutsOrPermissions = permissionCommand.ExecuteReaderAsEnumerator(convertRecordToString).Union(checkoutsOrPermissions).ToList();
                     }
                 }
             }
@@ -149,13 +149,13 @@ namespace TELRAVIK.VLM.LoggingEngine
             List<UniqueRow> checkouts;
             List<string> checkoutsOrPermissions;
             Func<IDataRecord, string> convertRecordToString = (row) => row.GetString(0);
-            using (SQLiteCommand command = new SQLiteCommand(), archiveCommand = new SQLiteCommand())
+            using (SQLiteCommand command = new SQLiteCommand(), permissionCommand = new SQLiteCommand())
             {
                 IEnumerable<string> linkedArchiveDatabasesToQuery;
                 using (SQLiteConnection dbConnection = SQLiteUtils.GetNewConnection(this.filePath))
                 {
                     command.Connection = dbConnection;
-                    archiveCommand.Connection = dbConnection;
+                    permissionCommand.Connection = dbConnection;
 
                     // Running checkouts always add something to the istribution, even if in progress / abandoned (more likely) before overlapping with start time
                     // query that matches our clientName and meets certain date criteria catches two cases:
@@ -186,21 +186,21 @@ namespace TELRAVIK.VLM.LoggingEngine
                     checkouts = command.ExecuteReaderAsEnumerator(UniqueRow.ConvertFromRow).Union(checkouts).ToList();
 
                     // running / in progress / abandoned grant that will run indefinitely
-                    archiveCommand.CommandText = @"SELECT PackageName
+                    permissionCommand.CommandText = @"SELECT PackageName
                                                   FROM PermissionCurrent
                                                   WHERE GrantTime < @EndTime AND ClientName = @ClientName AND IsUser = @IsUser";
-                    archiveCommand.Parameters.Add("@EndTime", DbType.Int64).Value = endTime.Ticks;
-                    archiveCommand.Parameters.Add("@ClientName", DbType.String, 64).Value = clientName;
-                    archiveCommand.Parameters.Add("@IsUser", DbType.Int64).Value = isUser;
+                    permissionCommand.Parameters.Add("@EndTime", DbType.Int64).Value = endTime.Ticks;
+                    permissionCommand.Parameters.Add("@ClientName", DbType.String, 64).Value = clientName;
+                    permissionCommand.Parameters.Add("@IsUser", DbType.Int64).Value = isUser;
                     cancelToken.ThrowIfCancellationRequested();
-                    checkoutsOrPermissions = archiveCommand.ExecuteReaderAsEnumerator(convertRecordToString).ToList();
+                    checkoutsOrPermissions = permissionCommand.ExecuteReaderAsEnumerator(convertRecordToString).ToList();
 
-                    archiveCommand.CommandText = @"SELECT DISTINCT PackageName
+                    permissionCommand.CommandText = @"SELECT DISTINCT PackageName
                                                   FROM PermissionDuration
                                                   WHERE GrantTime < @EndTime AND RemovalTime > @StartTime AND ClientName = @ClientName AND IsUser = @IsUser";
-                    archiveCommand.Parameters.Add("@StartTime", DbType.Int64).Value = startTime.Ticks;
+                    permissionCommand.Parameters.Add("@StartTime", DbType.Int64).Value = startTime.Ticks;
                     cancelToken.ThrowIfCancellationRequested();
-                    checkoutsOrPermissions = archiveCommand.ExecuteReaderAsEnumerator(convertRecordToString).Union(checkoutsOrPermissions).ToList();
+                    checkoutsOrPermissions = permissionCommand.ExecuteReaderAsEnumerator(convertRecordToString).Union(checkoutsOrPermissions).ToList();
 
                     linkedArchiveDatabasesToQuery = SQLiteUtils.GetLinkedArchiveDatabases(dbConnection)
                                                                         .Where((archiveDatabase) => archiveDatabase.NewestEndDate >= startTime)
@@ -211,13 +211,13 @@ namespace TELRAVIK.VLM.LoggingEngine
                     using (SQLiteConnection innerDbConnection = SQLiteUtils.GetNewConnection(archiveDatabaseFilePath))
                     {
                         command.Connection = innerDbConnection;
-                        archiveCommand.Connection = innerDbConnection;
+                        permissionCommand.Connection = innerDbConnection;
 
                         cancelToken.ThrowIfCancellationRequested();
                         checkouts = command.ExecuteReaderAsEnumerator(UniqueRow.ConvertFromRow).Union(checkouts).ToList();
 
                         cancelToken.ThrowIfCancellationRequested();
-                        checkoutsOrPermissions = archiveCommand.ExecuteReaderAsEnumerator(convertRecordToString).Union(checkoutsOrPermissions).ToList();
+                        checkoutsOrPermissions = permissionCommand.ExecuteReaderAsEnumerator(convertRecordToString).Union(checkoutsOrPermissions).ToList();
                     }
                 }
             }
@@ -761,8 +761,8 @@ namespace TELRAVIK.VLM.LoggingEngine
         public IEnumerable<ComponentCheckInOrOutEvent> GetComponentCheckInAndOutEvents(DateTime? startTime, DateTime? endTime, CancellationToken cancelToken, TimeZoneInfo timeZone)
         {
             timeZone = timeZone ?? TimeZoneInfo.Local;
-            startTime = startTime.HasValue ? (DateTime?)TimeZoneInfo.ConvertTimeToUtc(startTime.Value, timeZone) : startTime;
-            endTime = endTime.HasValue ? (DateTime?)TimeZoneInfo.ConvertTimeToUtc(endTime.Value, timeZone) : endTime;
+            startTime = startTime.HasValue ? TimeZoneInfo.ConvertTimeToUtc(startTime.Value, timeZone) : startTime;
+            endTime = endTime.HasValue ? TimeZoneInfo.ConvertTimeToUtc(endTime.Value, timeZone) : endTime;
 
             if (startTime.HasValue && endTime.HasValue && startTime.Value >= endTime.Value)
             {
@@ -1164,7 +1164,8 @@ namespace TELRAVIK.VLM.LoggingEngine
             public DurationRecord(DateTime start, DateTime end, string clientName, string packageName, bool isUser)
             {
                 this.Start = start;
-                this.End = end; this.ClientName = clientName;
+                this.End = end;
+                this.ClientName = clientName;
                 this.PackageName = packageName;
                 this.IsUser = isUser;
             }
