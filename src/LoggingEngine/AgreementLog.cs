@@ -385,12 +385,12 @@ namespace TELRAVIK.VLM.LoggingEngine
             writer.WriteStartElement(TableElementTag);
             writer.WriteAttributeString(TableNameAttributeTag, tableName);
 
-            bool first = false;
+            bool fieldsWritten = false;
             foreach (IDataRecord row in data)
             {
-                if (!first) // Let's grab and write out the field information the first time when handling the first row.
+                if (!fieldsWritten) // Let's grab and write out the field information the first time when handling the first row.
                 {
-                    first = true;
+                    fieldsWritten = true;
 
                     writer.WriteStartElement(FieldsElementTag);
 
@@ -419,7 +419,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                 writer.WriteEndElement();
             }
 
-            if (first)
+            if (fieldsWritten)
                 writer.WriteEndElement(); // end 'data' element
 
             writer.WriteEndElement(); // end 'table' element

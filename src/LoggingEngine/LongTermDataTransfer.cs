@@ -170,10 +170,10 @@ namespace TELRAVIK.VLM.LoggingEngine
                                                 Thread.Sleep(SleepInterval);
                                             }
 
-                                            foreach (TimeBoundTableInfo timeBountTableInfo in TablesToCopy)
+                                            foreach (TimeBoundTableInfo timeBoundTableInfo in TablesToCopy)
                                             {
-                                                IEnumerable<IDataRecord> tableData = reader.GetTableData(timeBountTableInfo.TableName, timeBountTableInfo.TimeColumnName, timeBountTableInfo.Constraint, copyOverPeriod.StartTime, copyOverPeriod.EndTime);
-                                                archiveDatabase.SetTableData(timeBountTableInfo.TableName, tableData, transaction);
+                                                IEnumerable<IDataRecord> tableData = reader.GetTableData(timeBoundTableInfo.TableName, timeBoundTableInfo.TimeColumnName, timeBoundTableInfo.Constraint, copyOverPeriod.StartTime, copyOverPeriod.EndTime);
+                                                archiveDatabase.SetTableData(timeBoundTableInfo.TableName, tableData, transaction);
                                                 Thread.Sleep(SleepInterval);
                                             }
 
@@ -212,9 +212,9 @@ namespace TELRAVIK.VLM.LoggingEngine
                                 using (SQLiteTransaction transaction = reader.BeginTransaction())
                                 {
                                     Logger.LogInfo("Started removing data from current within interval");
-                                    foreach (TimeBoundTableInfo timeBountTableInfo in TablesToCopy)
+                                    foreach (TimeBoundTableInfo timeBoundTableInfo in TablesToCopy)
                                     {
-                                        reader.RemoveTableData(timeBountTableInfo.TableName, timeBountTableInfo.TimeColumnName, timeBountTableInfo.Constraint, deletePeriod.StartTime, deletePeriod.EndTime, transaction);
+                                        reader.RemoveTableData(timeBoundTableInfo.TableName, timeBoundTableInfo.TimeColumnName, timeBoundTableInfo.Constraint, deletePeriod.StartTime, deletePeriod.EndTime, transaction);
                                         Thread.Sleep(SleepInterval);
                                     }
 
