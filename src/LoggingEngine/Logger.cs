@@ -155,7 +155,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                var fields = new[] { FormatDateTime(DateTime.Now), "[" + logType + "]", format };
                var logLine = String.Join(LoggerSeparator, fields);
 
-               Instance.WriteToLog(InvariantFormat(logLine, parameters));
+               Instance.WriteToLog(parameters.Length > 0 ? InvariantFormat(logLine, parameters) : logLine);
             }
          }
          catch (Exception)
@@ -202,6 +202,8 @@ namespace TELRAVIK.VLM.LoggingEngine
          {
             case "NONE":
                return LogType.None;
+            case "EXCEPTION":
+               return LogType.Exception;
             case "ERROR":
                return LogType.Error;
             case "ASSERT":
@@ -285,10 +287,13 @@ namespace TELRAVIK.VLM.LoggingEngine
       /// </summary>
       private void LogCurrentProcessInformationIfNeeded()
       {
-         if (!processInformationLogged)
+         lock (WriteLock)
          {
-            LogCurrentProcessInformation();
-            processInformationLogged = true;
+            if (!processInformationLogged)
+            {
+               LogCurrentProcessInformation();
+               processInformationLogged = true;
+            }
          }
       }
 

@@ -34,8 +34,9 @@ namespace TELRAVIK.VLM.LoggingEngine
                 {
                     using (var sourceArchive = new LongTermDataReader(sourceArchivePath))
                     {
-                        copySuccessful = TryCopyTableData(sourceArchive, destinationArchive, tableName);
-                        Logger.LogAssert(copySuccessful, "Failed to find table {0} in {1}", tableName, sourceArchivePath);
+                        var tableCopied = TryCopyTableData(sourceArchive, destinationArchive, tableName);
+                        copySuccessful |= tableCopied;
+                        Logger.LogAssert(tableCopied, "Failed to find table {0} in {1}", tableName, sourceArchivePath);
                     }
                 }
             }

@@ -563,7 +563,7 @@ namespace TELRAVIK.VLM.LoggingEngine
                         catch (Exception ex)
                         {
                             // If the connection is in an unexpected state (database disk image is malformed) close the connection.
-                            errorLogger.Report("General Exception while executing action :{0}.Exception :{1}", action.Target.ToString(), ex);
+                            errorLogger.Report("WorkerThreadEntryPoint", "General Exception while executing action :{0}.Exception :{1}", action.Target.ToString(), ex);
                             connection.Close();
                         }
                     }

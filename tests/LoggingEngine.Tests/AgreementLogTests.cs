@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using TELRAVIK.VLM.LoggingEngine;
 using Xunit;
 
@@ -89,9 +90,34 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             Vlm.UseNewDataFolder();
             var message = "Logged by a test " + Guid.NewGuid();
             Logger.LogError("{0}", message);
+            Logger.LogError("{" + message + "}");
 
             var logFiles = Directory.GetFiles(Vlm.Root, "*.log", SearchOption.AllDirectories);
             Assert.Contains(logFiles, logFile => File.ReadAllText(logFile).Contains("[Error] " + message));
+            Assert.Contains(logFiles, logFile => File.ReadAllText(logFile).Contains("[Error] {" + message + "}"));
+        }
+
+        [Fact]
+        public void LogLevelExceptionLogsExceptionsButNotErrors()
+        {
+            // The log level is read once per process: a domain of its own reads it afresh.
+            var domain = AppDomain.CreateDomain("LogLevel", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.DoCallBack(LogAtLevelException);
+            var log = (string)domain.GetData("log");
+            AppDomain.Unload(domain);
+
+            Assert.DoesNotContain("[Error]", log);
+            Assert.Contains("[Exception] An exception", log);
+        }
+
+        private static void LogAtLevelException()
+        {
+            var folder = Path.GetDirectoryName(Vlm.UseNewDataFolder());
+            Registry.SetValue(Vlm.Key, "LogLevel", "Exception");
+            Logger.LogError("An error");
+            Logger.LogException("An exception");
+            Registry.SetValue(Vlm.Key, "LogLevel", "Info");
+            AppDomain.CurrentDomain.SetData("log", File.ReadAllText(Directory.GetFiles(folder, "*.log").Single()));
         }
     }
 }

@@ -34,7 +34,7 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
         [Fact]
         public void LicenseFileLicensesAndContractAreReflectedInTheReports()
         {
-            Vlm.UseNewDataFolder();
+            var database = Vlm.UseNewDataFolder();
             var expiration = new DateTime(2027, 6, 30, 0, 0, 0, DateTimeKind.Utc);
             using (var applicationData = LoggingFactory.CreateApplicationDataWriter())
             {
@@ -57,6 +57,13 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             Assert.Equal("CONTRACT-7", contract.ServiceId);
             Assert.Equal(expiration, contract.EndTime);
             Assert.InRange(contract.StartTime, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+
+            // A primary database without the license file event copies it from the archive that has it, though a later archive lacks the table.
+            File.Copy(database, Path.Combine(Path.GetDirectoryName(database), "nivlm-a.db"));
+            File.Copy(database, Path.Combine(Path.GetDirectoryName(database), "nivlm-b.db"));
+            Vlm.Execute(Path.Combine(Path.GetDirectoryName(database), "nivlm-b.db"), "DROP TABLE InstallNewLicenseFileEvent");
+            Vlm.Execute(database, "DELETE FROM InstallNewLicenseFileEvent; INSERT INTO LinkedDatabase VALUES ('" + Guid.NewGuid() + "', 0, 'nivlm-a.db'), ('" + Guid.NewGuid() + "', 0, 'nivlm-b.db')");
+            Assert.Equal(contract.StartTime, LoggingFactory.CreateAgreementLogGenerator().GetCurrentContractInfo().StartTime);
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
         [Fact]
         public void VendorDaemonConfigAndEventTimesAreReadBack()
         {
-            Vlm.UseNewDataFolder();
+            var database = Vlm.UseNewDataFolder();
             using (var applicationData = LoggingFactory.CreateApplicationDataWriter())
             {
                 applicationData.SetVendorDaemonConfigXml("<first/>");
@@ -84,7 +84,13 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
                 serverData.SetEventTime(eventId, eventTime.AddDays(-1));
                 serverData.SetEventTime(eventId, eventTime);
                 Assert.Equal(eventTime.Ticks, serverData.GetEventTime(eventId).Value.Ticks);
+
+                // A queued call that fails writes its exception to the error table.
+                Vlm.Execute(database, "CREATE TRIGGER RefuseEvent BEFORE INSERT ON Event BEGIN SELECT RAISE(ABORT, 'event refused'); END");
+                serverData.SetEventTime(Guid.NewGuid(), eventTime);
+                Vlm.Drain(serverData);
             }
+            Assert.Equal(1, Vlm.Count(database, "ErrorEvent WHERE ErrorDump LIKE '%event refused%'"));
         }
 
         [Fact]
