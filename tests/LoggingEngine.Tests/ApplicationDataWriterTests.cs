@@ -59,9 +59,10 @@ namespace TELRAVIK.VLM.LoggingEngine.Tests
             Assert.InRange(contract.StartTime, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
 
             // A primary database without the license file event copies it from the archive that has it, though a later archive lacks the table.
+            var archiveWithoutTable = Path.Combine(Path.GetDirectoryName(database), "nivlm-b.db");
             File.Copy(database, Path.Combine(Path.GetDirectoryName(database), "nivlm-a.db"));
-            File.Copy(database, Path.Combine(Path.GetDirectoryName(database), "nivlm-b.db"));
-            Vlm.Execute(Path.Combine(Path.GetDirectoryName(database), "nivlm-b.db"), "DROP TABLE InstallNewLicenseFileEvent");
+            File.Copy(database, archiveWithoutTable);
+            Vlm.Execute(archiveWithoutTable, "DROP TABLE InstallNewLicenseFileEvent");
             Vlm.Execute(database, "DELETE FROM InstallNewLicenseFileEvent; INSERT INTO LinkedDatabase VALUES ('" + Guid.NewGuid() + "', 0, 'nivlm-a.db'), ('" + Guid.NewGuid() + "', 0, 'nivlm-b.db')");
             Assert.Equal(contract.StartTime, LoggingFactory.CreateAgreementLogGenerator().GetCurrentContractInfo().StartTime);
         }
